@@ -1,0 +1,9 @@
+using System;
+
+namespace IxveZa.Core
+{
+    public sealed class SystemClock : IClock
+    {
+        public DateTime UtcNow { get { return DateTime.UtcNow; } }
+    }
+}
