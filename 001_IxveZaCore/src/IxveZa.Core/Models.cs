@@ -455,7 +455,7 @@ namespace IxveZa.Core
                 if (isExternal && !resolvedPayment.CanBeExternalProcessed)
                     return CheckoutPlanningResult.ForRejection("POS_PAYMENT_TYPE_UNKNOWN");
                 if (submittedPayment.AmountMinor != 0)
-                    payments.Add(new CheckoutPaymentPlanEntry(submittedPayment.Code, submittedPayment.AmountMinor / 100.0m, isExternal ? CheckoutPaymentApplication.External : CheckoutPaymentApplication.Cash));
+                    payments.Add(new CheckoutPaymentPlanEntry(submittedPayment.Code, submittedPayment.AmountMinor / 100.0m, isExternal ? CheckoutPaymentApplication.ExternalProcessed : CheckoutPaymentApplication.Preliminary));
             }
 
             var discounts = new List<CheckoutDiscountPlanEntry>();

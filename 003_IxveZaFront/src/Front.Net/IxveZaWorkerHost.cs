@@ -203,9 +203,9 @@ namespace IxveZa.Front
         {
             if (Volatile.Read(ref disposed) != 0) return;
             var pending = journal.LoadAll().Where(x => !x.StateReported ||
-                (x.State != Core.DeliveryJournalState.Delivered
-                    && x.State != Core.DeliveryJournalState.Cancelled
-                    && x.State != Core.DeliveryJournalState.ErrorTerminal));
+                (x.State != Core.DeliveryJournalState.CreatedVerified
+                    && x.State != Core.DeliveryJournalState.ManualReview
+                    && x.State != Core.DeliveryJournalState.RejectedFinal));
             foreach (var record in pending)
             {
                 stop.Token.ThrowIfCancellationRequested();

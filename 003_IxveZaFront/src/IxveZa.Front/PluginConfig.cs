@@ -62,7 +62,7 @@ namespace IxveZa.Front
             if (mode == PluginStartupMode.Disabled) return config;
             if (config.HostTerminalGroupId == Guid.Empty) throw new InvalidOperationException("HostTerminalGroupId is required outside disabled mode.");
             if (config.HostTerminalId == Guid.Empty) throw new InvalidOperationException("HostTerminalId is required outside disabled mode.");
-            if (mode == PluginStartupMode.DiagnosticReadOnly)
+            if (mode == PluginStartupMode.Diagnostics)
             {
                 config.Diagnostics.Validate();
                 return config;

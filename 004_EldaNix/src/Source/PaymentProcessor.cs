@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reactive;
 using Resto.Front.Api;
-using Resto.Front.Api.Attributes.Events;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
