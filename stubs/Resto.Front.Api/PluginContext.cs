@@ -80,6 +80,8 @@ namespace Resto.Front.Api
         void OpenCafeSession(ICredentials credentials);
         void CloseCafeSession(ICredentials credentials);
         IReadOnlyList<ICashRegisterInfo> GetCashRegisterInfos();
+        /// <summary>Registers a plug-in payment system; disposing the result unregisters it.</summary>
+        IDisposable RegisterPaymentSystem(IPaymentProcessor processor);
         ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister);
         decimal GetHostTerminalCafeSessionCashSum(ICafeSession session);
     }
