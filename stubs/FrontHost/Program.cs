@@ -24,7 +24,7 @@ namespace FrontHost
     public static class Program
     {
         private const string Help = "commands: orders | show N | new [table] | add N product [amount] | pay N paymentType [sum] | delpay N index"
-            + " | close N | delete N | storno N | status N deliveryStatus | session open|close | quit";
+            + " | close N | delete N | storno N | status N deliveryStatus | session open|close | restart | quit";
 
         public static int Main(string[] args)
         {
@@ -39,26 +39,43 @@ namespace FrontHost
             PluginContext.Operations = host;
             PluginContext.Log = new ConsoleLog();
             var plugins = new List<IDisposable>();
-            foreach (var path in pluginPaths)
-            {
-                try { plugins.AddRange(LoadPlugins(path)); }
-                catch (Exception e) { Console.WriteLine("[host] plug-in " + path + " failed to start: " + (e.InnerException ?? e).Message); }
-            }
+            Start(pluginPaths, plugins);
             Console.WriteLine("[host] ready; " + Help);
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
                 if (line.Trim().Length == 0) continue;
+                if (line.Trim() == "restart")
+                {
+                    Stop(plugins);
+                    Start(pluginPaths, plugins);
+                    continue;
+                }
                 try { Execute(host, line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)); }
                 catch (Exception e) { Console.WriteLine("[host] error: " + e.GetType().Name + ": " + e.Message); }
             }
+            Stop(plugins);
+            Console.WriteLine("[host] stopped");
+            return 0;
+        }
+
+        private static void Start(List<string> pluginPaths, List<IDisposable> plugins)
+        {
+            foreach (var path in pluginPaths)
+            {
+                try { plugins.AddRange(LoadPlugins(path)); }
+                catch (Exception e) { Console.WriteLine("[host] plug-in " + path + " failed to start: " + (e.InnerException ?? e).Message); }
+            }
+        }
+
+        private static void Stop(List<IDisposable> plugins)
+        {
             foreach (var plugin in plugins)
             {
                 try { plugin.Dispose(); }
                 catch (Exception e) { Console.WriteLine("[host] plug-in dispose failed: " + e.Message); }
             }
-            Console.WriteLine("[host] stopped");
-            return 0;
+            plugins.Clear();
         }
 
         public static IEnumerable<IDisposable> LoadPlugins(string path)
