@@ -21,7 +21,7 @@ using Resto.Front.Api.UI;
 
 namespace FrontHost
 {
-    public sealed class HostState : IOperationService
+    public sealed class HostState : IOperationService, INotificationService
     {
         internal const string MissingEntityMessage = "CommonEntity '00000000-0000-0000-0000-000000000000' not found";
         public readonly object Sync = new object();
@@ -32,6 +32,8 @@ namespace FrontHost
         public readonly List<IPaymentProcessor> Processors = new List<IPaymentProcessor>();
         public readonly Credentials Cashier = new Credentials();
         public IViewManager View = new ConsoleView();
+        private readonly OrderObservable orderChanged = new OrderObservable();
+        public IObservable<IOrder> OrderChanged { get { return orderChanged; } }
         private int nextNumber = 1;
         private int nextCheque = 1;
         private int nextSession = 1;
@@ -121,6 +123,7 @@ namespace FrontHost
                     order.Number = nextNumber++;
                     Orders.Add(order);
                     Console.WriteLine("[host] order #" + order.Number + " created" + (order is DeliveryOrder ? " (delivery)" : ""));
+                    orderChanged.Publish(order);
                 }
             }
             return edit;
@@ -141,6 +144,7 @@ namespace FrontHost
                 o.Status = OrderStatus.Deleted;
                 o.CloseTime = DateTime.Now;
                 AddPastOrder(o);
+                orderChanged.Publish(o);
             }
         }
 
@@ -180,6 +184,7 @@ namespace FrontHost
                 delivery.Comment = comment;
                 AddPastOrder(delivery);
                 Console.WriteLine("[host] delivery #" + delivery.Number + " cancelled: " + comment);
+                orderChanged.Publish(delivery);
             }
         }
 
@@ -338,6 +343,7 @@ namespace FrontHost
                 order.Session = session;
                 session.CashSum += order.PaymentList.Where(p => p.Type.Kind == PaymentTypeKind.Cash).Sum(p => p.Sum) - Math.Max(0m, order.PaymentList.Sum(p => p.Sum) - order.ResultSum);
                 AddPastOrder(order);
+                orderChanged.Publish(order);
             }
         }
 
@@ -375,6 +381,40 @@ namespace FrontHost
     public sealed class ConsoleView : IViewManager
     {
         public void ChangeProgressBarMessage(string message) { Console.WriteLine("[progress] " + message); }
+
+        /// <summary>The cashier types the answer as the next input line; an empty line cancels.</summary>
+        public string ShowInputDialog(string caption)
+        {
+            Console.WriteLine("[dialog] " + caption + " (empty line cancels):");
+            var line = Console.ReadLine();
+            return string.IsNullOrWhiteSpace(line) ? null : line.Trim();
+        }
+    }
+
+    /// <summary>Delivers each published order to every subscriber.</summary>
+    internal sealed class OrderObservable : IObservable<IOrder>
+    {
+        private readonly List<IObserver<IOrder>> observers = new List<IObserver<IOrder>>();
+
+        public IDisposable Subscribe(IObserver<IOrder> observer)
+        {
+            lock (observers) observers.Add(observer);
+            return new Registration(() => { lock (observers) observers.Remove(observer); });
+        }
+
+        public void Publish(IOrder order)
+        {
+            IObserver<IOrder>[] current;
+            lock (observers) current = observers.ToArray();
+            foreach (var observer in current) observer.OnNext(order);
+        }
+
+        private sealed class Registration : IDisposable
+        {
+            private Action dispose;
+            public Registration(Action dispose) { this.dispose = dispose; }
+            public void Dispose() { var d = dispose; dispose = null; d?.Invoke(); }
+        }
     }
 
     /// <summary>Changes collected in an edit session; they reach the host on SubmitChanges only.</summary>

@@ -38,6 +38,7 @@ namespace FrontHost
             var host = HostState.Load(dataPath);
             PluginContext.Operations = host;
             PluginContext.Log = new ConsoleLog();
+            PluginContext.Notifications = host;
             var plugins = new List<IDisposable>();
             Start(pluginPaths, plugins);
             Console.WriteLine("[host] ready; " + Help);

@@ -51,5 +51,8 @@ namespace Resto.Front.Api.UI
     public interface IViewManager
     {
         void ChangeProgressBarMessage(string message);
+
+        /// <summary>Asks the cashier to type a value; null when the dialog is cancelled.</summary>
+        string ShowInputDialog(string caption);
     }
 }

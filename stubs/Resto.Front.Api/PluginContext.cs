@@ -19,6 +19,13 @@ namespace Resto.Front.Api
     {
         public static IOperationService Operations { get; set; }
         public static ILog Log { get; set; }
+        public static INotificationService Notifications { get; set; }
+    }
+
+    public interface INotificationService
+    {
+        /// <summary>An order after each change the host made to it (created, paid and closed, deleted).</summary>
+        IObservable<IOrder> OrderChanged { get; }
     }
 
     /// <summary>The host instantiates each public class implementing it and disposes it on shutdown.</summary>

@@ -228,3 +228,35 @@ namespace EldaNix
         public long Sum { get; set; }
     }
 }
+
+namespace EldaNix
+{
+    /// <summary>QR correlation fields of the shadow line; never the payload itself.</summary>
+    internal sealed class ShadowQrInfo
+    {
+        [Newtonsoft.Json.JsonProperty("event")]
+        public string Event { get; set; }
+        [Newtonsoft.Json.JsonProperty("payloadClass")]
+        public string PayloadClass { get; set; }
+        [Newtonsoft.Json.JsonProperty("length")]
+        public int Length { get; set; }
+        [Newtonsoft.Json.JsonProperty("scans")]
+        public int Scans { get; set; }
+        [Newtonsoft.Json.JsonProperty("replaced")]
+        public bool Replaced { get; set; }
+        [Newtonsoft.Json.JsonProperty("secondsBeforeClose")]
+        public long? SecondsBeforeClose { get; set; }
+        [Newtonsoft.Json.JsonProperty("consumed")]
+        public bool Consumed { get; set; }
+        [Newtonsoft.Json.JsonProperty("restored")]
+        public bool Restored { get; set; }
+    }
+
+    internal sealed class ShadowIikoDiscountLine
+    {
+        [Newtonsoft.Json.JsonProperty("typeName")]
+        public string TypeName { get; set; }
+        [Newtonsoft.Json.JsonProperty("sum")]
+        public long Sum { get; set; }
+    }
+}

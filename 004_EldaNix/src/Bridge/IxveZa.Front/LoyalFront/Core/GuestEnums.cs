@@ -41,3 +41,20 @@ namespace EldaNix
         public const string Error = "error";
     }
 }
+
+namespace EldaNix
+{
+    /// <summary>Whether a scanned guest QR is consumed (kept from iikoFront's own barcode handling).</summary>
+    internal static class GuestQrConsume
+    {
+        public const string Auto = "auto";
+        public const string Always = "always";
+        public const string Never = "never";
+
+        public static string Normalize(string value)
+        {
+            var mode = (value ?? string.Empty).Trim().ToLowerInvariant();
+            return mode == Always || mode == Never ? mode : Auto;
+        }
+    }
+}
