@@ -54,13 +54,13 @@ namespace Backend.Tests
                 h.Host.AddPayment(order, h.PaymentType("Наличные"), null);
                 h.Host.CloseOrder(order);
 
-                Assert.Equal("confirmed", h.Engine.Operations.Single().State);
-                Assert.Equal(50000 - 33000, h.Balance("guest-1"));
+                Assert.Equal("confirmed", h.Engine.Operations.Single(o => o.Kind == "hold").State);
+                Assert.Equal(50000 - 33000 + 3850, h.Balance("guest-1"));
                 Assert.Empty(new PendingTransactionStore().Snapshot());
 
                 h.Host.Storno(order);
-                Assert.Equal("refunded", h.Engine.Operations.Single().State);
-                Assert.Equal(50000, h.Balance("guest-1"));
+                Assert.Equal("refunded", h.Engine.Operations.Single(o => o.Kind == "hold").State);
+                Assert.Equal(50000 + 3850, h.Balance("guest-1"));
             }
         }
 

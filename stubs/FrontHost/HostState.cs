@@ -221,6 +221,35 @@ namespace FrontHost
 
         public decimal GetHostTerminalCafeSessionCashSum(ICafeSession session) { lock (Sync) return ((CafeSession)session).CashSum; }
 
+        public void SetOrderDiscount(IOrder order, IDiscountType discountType, decimal sum, ICredentials credentials)
+        {
+            lock (Sync)
+            {
+                var o = RequireOpen((Order)order);
+                o.DiscountList.RemoveAll(x => x.DiscountType.Id == discountType.Id);
+                if (sum > 0) o.DiscountList.Add(new DiscountItem { DiscountType = discountType, Sum = sum });
+            }
+        }
+
+        public readonly List<KeyValuePair<string, Action<Guid, IViewManager>>> Buttons = new List<KeyValuePair<string, Action<Guid, IViewManager>>>();
+
+        public IDisposable AddOrderButton(string caption, Action<Guid, IViewManager> onClick)
+        {
+            var button = new KeyValuePair<string, Action<Guid, IViewManager>>(caption, onClick);
+            lock (Sync) Buttons.Add(button);
+            return new Registration(() => { lock (Sync) Buttons.Remove(button); });
+        }
+
+        /// <summary>The cashier presses a plug-in's button (caption prefix) on the order's screen.</summary>
+        public void PressButton(Order order, string caption)
+        {
+            Action<Guid, IViewManager> onClick;
+            lock (Sync)
+                onClick = Buttons.FirstOrDefault(b => b.Key.StartsWith(caption, StringComparison.OrdinalIgnoreCase)).Value
+                    ?? throw new ArgumentException("no button " + caption + "; buttons: " + string.Join(", ", Buttons.Select(b => b.Key)));
+            onClick(order.Id, View);
+        }
+
         public IDisposable RegisterPaymentSystem(IPaymentProcessor processor)
         {
             lock (Sync) Processors.Add(processor);
@@ -362,6 +391,7 @@ namespace FrontHost
                 if (order.Session != null) order.Session.CashSum -= order.PaymentList.Where(p => p.Type.Kind == PaymentTypeKind.Cash).Sum(p => p.Sum);
                 var past = GetPastOrder(order.Id);
                 if (past != null) past.Storned = true;
+                orderChanged.Publish(order);
             }
         }
 

@@ -24,7 +24,7 @@ namespace FrontHost
     public static class Program
     {
         private const string Help = "commands: orders | show N | new [table] | add N product [amount] | pay N paymentType [sum] | delpay N index"
-            + " | close N | delete N | storno N | status N deliveryStatus | session open|close | restart | quit";
+            + " | close N | delete N | storno N | status N deliveryStatus | button N caption | session open|close | restart | quit";
 
         public static int Main(string[] args)
         {
@@ -121,6 +121,7 @@ namespace FrontHost
                     host.SetDeliveryStatus(delivery, (DeliveryStatus)Enum.Parse(typeof(DeliveryStatus), a[2], true));
                     Console.WriteLine("delivery #" + delivery.Number + " " + delivery.DeliveryStatus);
                     break;
+                case "button": host.PressButton(OrderOf(host, a, 1), string.Join(" ", a.Skip(2))); Show(host, OrderOf(host, a, 1)); break;
                 case "session":
                     if (a[1] == "open") host.OpenCafeSession(host.Cashier); else host.CloseCafeSession(host.Cashier);
                     Console.WriteLine("cafe sessions " + (host.IsAllCafeSessionsOpen() ? "open" : "closed"));

@@ -152,7 +152,7 @@ namespace LoyaltyEngine
                 results.Add(new JObject { ["programId"] = "discount", ["name"] = Data.DiscountPercent + "% по карте", ["discountSum"] = sum, ["marginalSum"] = 0 });
                 discounts.Add(new JObject { ["code"] = Data.DiscountPercent + "% от суммы заказа", ["sum"] = sum, ["scope"] = "order" });
             }
-            var coupon = Data.Coupons.FirstOrDefault(c => c.Code == (string)json["coupon"] && c.State == "free");
+            var coupon = Data.Coupons.FirstOrDefault(c => c.Code == (string)json["coupon"] && c.State != "redeemed");
             if (coupon != null)
                 discounts.Add(new JObject { ["code"] = "Купон " + coupon.Code, ["sum"] = Math.Min(coupon.Discount, total), ["scope"] = "coupon" });
             var payments = new JArray();
@@ -217,7 +217,7 @@ namespace LoyaltyEngine
         private JObject AccrualStatus(System.Collections.Specialized.NameValueCollection query, ref int status)
         {
             var existing = Operations.FirstOrDefault(o => o.Kind == "accrual" && o.SourceRefId == query["sourceRefId"]);
-            if (existing == null) { status = 404; return new JObject { ["state"] = "not_found" }; }
+            if (existing == null) return new JObject { ["state"] = "not_found" };
             if (existing.RequestHash != query["requestHash"]) { status = 409; return new JObject { ["error"] = "request hash mismatch" }; }
             return new JObject { ["state"] = existing.State, ["transactionId"] = existing.Id, ["programId"] = "accrual", ["amount"] = existing.Sum, ["requestHash"] = existing.RequestHash };
         }

@@ -24,7 +24,7 @@ namespace Resto.Front.Api
 
     public interface INotificationService
     {
-        /// <summary>An order after each change the host made to it (created, paid and closed, deleted).</summary>
+        /// <summary>An order after each change the host made to it (created, paid and closed, deleted, returned).</summary>
         IObservable<IOrder> OrderChanged { get; }
     }
 
@@ -87,6 +87,10 @@ namespace Resto.Front.Api
         void OpenCafeSession(ICredentials credentials);
         void CloseCafeSession(ICredentials credentials);
         IReadOnlyList<ICashRegisterInfo> GetCashRegisterInfos();
+        /// <summary>Puts the discount type on the order with this sum, replacing its earlier sum; 0 removes it.</summary>
+        void SetOrderDiscount(IOrder order, IDiscountType discountType, decimal sum, ICredentials credentials);
+        /// <summary>Adds a button to the cashier's order screen; disposing the result removes it.</summary>
+        IDisposable AddOrderButton(string caption, Action<Guid, Resto.Front.Api.UI.IViewManager> onClick);
         /// <summary>Registers a plug-in payment system; disposing the result unregisters it.</summary>
         IDisposable RegisterPaymentSystem(IPaymentProcessor processor);
         ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister);

@@ -21,6 +21,11 @@ namespace EldaNix
         private const string Cancel = "cancel";
         private readonly ConcurrentDictionary<Guid, OrderLoyaltyState> _orders = new ConcurrentDictionary<Guid, OrderLoyaltyState>();
         private readonly PendingTransactionStore _pending;
+        private readonly PendingCouponStore _coupons;
+        private readonly PendingAccrualStore _accruals;
+        private readonly ShadowObservationLog _shadowLog = new ShadowObservationLog();
+        private readonly ClosedOrderGate _closedOrders = new ClosedOrderGate();
+        private readonly IDisposable _couponButton;
         private readonly TelmedexPaymentProcessor _processor;
         private readonly IDisposable _paymentSystem;
         private readonly IDisposable _orderChanges;
@@ -30,9 +35,13 @@ namespace EldaNix
             Config = PluginConfig.Load();
             Engine = new EngineClient(Config);
             _pending = new PendingTransactionStore();
+            _coupons = new PendingCouponStore();
+            _accruals = new PendingAccrualStore();
             _processor = new TelmedexPaymentProcessor(this);
             _paymentSystem = PluginContext.Operations.RegisterPaymentSystem(_processor);
+            _couponButton = PluginContext.Operations.AddOrderButton("Купон TelmedexCard", EnterCoupon);
             _orderChanges = PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged);
+            _shadowLog.PruneOldFiles();
             RetryPending();
             PluginContext.Log.Info("EldaNix: started, mode=" + (Config.IsShadowMode ? "shadow" : "live"));
         }
@@ -103,7 +112,23 @@ namespace EldaNix
                 };
             var response = Engine.Calculate(request).GetAwaiter().GetResult();
             lock (state.Sync) state.LastCalculation = response;
+            if (applyDiscount && !Config.IsShadowMode && response != null) ApplyDiscount(order, response);
             return response;
+        }
+
+        /// <summary>Live mode: the engine's discount goes on the order with the configured discount type.</summary>
+        private void ApplyDiscount(IOrder order, CalculateResponse response)
+        {
+            var operations = PluginContext.Operations;
+            var type = Config.DiscountTypeGuid.HasValue ? operations.TryGetDiscountTypeById(Config.DiscountTypeGuid.Value) : null;
+            if (type == null)
+            {
+                PluginContext.Log.Warn("EldaNix: live discount not applied: discountTypeId is missing or unknown");
+                return;
+            }
+            long sum = (response.Discounts ?? new DiscountResult[0]).Where(x => x != null).Sum(x => x.Sum);
+            operations.SetOrderDiscount(order, type, Money.ToRoubles(sum), operations.GetDefaultCredentials());
+            PluginContext.Log.Info("EldaNix: live discount " + Money.Format(sum) + " applied to order " + order.Id);
         }
 
         internal static OrderSnapshot Snapshot(IOrder order)
@@ -170,8 +195,17 @@ namespace EldaNix
         {
             try
             {
-                if (order.Status == OrderStatus.Closed) Settle(order.Id, Confirm);
-                else if (order.Status == OrderStatus.Deleted) Settle(order.Id, Cancel);
+                if (order.Status == OrderStatus.Closed)
+                {
+                    Settle(order.Id, Confirm);
+                    if (PluginContext.Operations.GetPastOrder(order.Id)?.Storned == true) ReverseCoupon(order.Id);
+                    else if (_closedOrders.TryEnter(order.Id)) OnOrderClosed(order);
+                }
+                else if (order.Status == OrderStatus.Deleted)
+                {
+                    Settle(order.Id, Cancel);
+                    SettleCoupon(order.Id, Cancel);
+                }
             }
             catch (Exception ex)
             {
@@ -189,6 +223,190 @@ namespace EldaNix
         private void RetryPending()
         {
             foreach (var entry in _pending.Snapshot().Where(x => x.DesiredAction != null)) Apply(entry);
+            foreach (var coupon in _coupons.Snapshot().Where(x => x.DesiredAction != null))
+            {
+                if (coupon.State == "held") ApplyCoupon(coupon);
+                else ReverseCoupon(coupon.OrderId);
+            }
+            foreach (var accrual in _accruals.Snapshot()) SendAccrual(accrual);
+        }
+
+        private void OnOrderClosed(IOrder order)
+        {
+            SettleCoupon(order.Id, Confirm);
+            var guest = GetGuest(order.Id);
+            if (guest != null && !guest.IsAnonymous && order.Items.Count > 0)
+            {
+                var accrual = new PendingAccrual { OrderId = order.Id, Guest = guest, Order = Snapshot(order) };
+                _accruals.Put(accrual);
+                SendAccrual(accrual);
+            }
+            if (Config.IsShadowMode) Observe(order);
+        }
+
+        /// <summary>The cashier enters a coupon for the order; live mode holds it at the engine.</summary>
+        private void EnterCoupon(Guid orderId, IViewManager viewManager)
+        {
+            var code = viewManager.ShowInputDialog("TelmedexCard: код купона")?.Trim();
+            if (string.IsNullOrEmpty(code)) return;
+            var state = State(orderId);
+            GuestIdentifier guest;
+            lock (state.Sync)
+            {
+                state.CouponCode = code;
+                guest = state.Guest;
+            }
+            var order = PluginContext.Operations.GetOrderById(orderId);
+            if (!Config.IsShadowMode)
+            {
+                long total = Money.ToKopecks(order.ResultSum);
+                var outcome = Engine.HoldCoupon(new CouponHoldRequest { OrganizationId = Config.OrganizationId, Guest = guest, Code = code, OrderTotal = total, SourceRefId = orderId.ToString("D") })
+                    .GetAwaiter().GetResult();
+                if (outcome.Status == CouponOpStatus.Success && outcome.Response != null)
+                {
+                    DateTime expires;
+                    _coupons.Put(new PendingCouponRedemption
+                    {
+                        OrderId = orderId, Guest = guest, Code = code, OrderTotal = total, State = "held", CouponHoldId = outcome.Response.CouponHoldId,
+                        ExpiresAtUtc = DateTime.TryParse(outcome.Response.ExpiresAt, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out expires) ? expires : (DateTime?)null
+                    });
+                    PluginContext.Log.Info("EldaNix: coupon held for order " + orderId + ", discount " + Money.Format(outcome.Response.DiscountSum));
+                }
+                else
+                {
+                    lock (state.Sync) state.CouponCode = null;
+                    PluginContext.Log.Warn("EldaNix: coupon not held for order " + orderId + " (" + outcome.Status + ")");
+                    return;
+                }
+            }
+            Calculate(order, true);
+        }
+
+        private void SettleCoupon(Guid orderId, string action)
+        {
+            _coupons.SetDesiredActionForOrder(orderId, action);
+            var entry = _coupons.Snapshot().FirstOrDefault(x => x.OrderId == orderId && x.State == "held");
+            if (entry != null) ApplyCoupon(entry);
+        }
+
+        private void ApplyCoupon(PendingCouponRedemption entry)
+        {
+            var sourceRefId = entry.OrderId.ToString("D");
+            CouponOpStatus status;
+            if (entry.DesiredAction == Confirm)
+            {
+                var outcome = Engine.ConfirmCouponHold(new CouponConfirmRequest { CouponHoldId = entry.CouponHoldId, SourceRefId = sourceRefId }).GetAwaiter().GetResult();
+                status = outcome.Status;
+                if (status == CouponOpStatus.Success)
+                    _coupons.MarkRedeemed(entry.OrderId, outcome.Response?.CouponRedemptionId ?? entry.CouponHoldId, sourceRefId + ":reversal");
+            }
+            else
+            {
+                status = Engine.CancelCouponHold(new CouponCancelHoldRequest { CouponHoldId = entry.CouponHoldId, SourceRefId = sourceRefId }).GetAwaiter().GetResult().Status;
+                if (status == CouponOpStatus.Success) _coupons.Remove(entry.OrderId);
+            }
+            if (status == CouponOpStatus.DefinitivelyRejected) _coupons.Remove(entry.OrderId);
+            PluginContext.Log.Info("EldaNix: coupon " + entry.DesiredAction + " for order " + entry.OrderId + ": " + status);
+        }
+
+        /// <summary>A redeemed coupon of a returned order is given back; kept with "cancel" until the engine answers.</summary>
+        private void ReverseCoupon(Guid orderId)
+        {
+            var entry = _coupons.Snapshot().FirstOrDefault(x => x.OrderId == orderId && x.State == "redeemed");
+            if (entry == null) return;
+            entry.DesiredAction = Cancel;
+            _coupons.Put(entry);
+            var status = Engine.CancelCouponRedeem(new CouponRedeemCancelRequest { CouponRedemptionId = entry.CouponRedemptionId, SourceRefId = entry.ReversalRefId })
+                .GetAwaiter().GetResult().Status;
+            if (status != CouponOpStatus.TransientFailure) _coupons.Remove(orderId);
+            PluginContext.Log.Info("EldaNix: coupon redemption reversal for order " + orderId + ": " + status);
+        }
+
+        /// <summary>Accrues a closed order; an uncertain outcome is settled later by the engine's status of the same request.</summary>
+        private void SendAccrual(PendingAccrual entry)
+        {
+            var request = new AccrueRequest { OrganizationId = Config.OrganizationId, SourceRefId = entry.OrderId.ToString("D"), Guest = entry.Guest, Order = entry.Order };
+            if (entry.Ready)
+            {
+                var status = Engine.GetAccrualStatus(request).GetAwaiter().GetResult();
+                if (status == null) return;
+                if (string.Equals(status.State, "completed", StringComparison.OrdinalIgnoreCase))
+                {
+                    _accruals.Remove(entry.OrderId);
+                    PluginContext.Log.Info("EldaNix: accrual for order " + entry.OrderId + " settled by status, " + Money.Format(status.Amount));
+                    return;
+                }
+            }
+            _accruals.MarkReady(entry.OrderId);
+            var response = Engine.Accrue(request).GetAwaiter().GetResult();
+            if (response == null)
+            {
+                PluginContext.Log.Warn("EldaNix: accrual for order " + entry.OrderId + " uncertain; kept to settle by status");
+                return;
+            }
+            _accruals.Remove(entry.OrderId);
+            PluginContext.Log.Info("EldaNix: accrued " + Money.Format(response.AccruedSum) + " for order " + entry.OrderId + (response.AlreadyExisted ? " (already existed)" : ""));
+        }
+
+        /// <summary>Shadow mode: one line per closed order comparing our calculation with what iiko applied.</summary>
+        private void Observe(IOrder order)
+        {
+            var state = State(order.Id);
+            CalculateResponse calculation;
+            lock (state.Sync) calculation = state.LastCalculation;
+            bool atClose = calculation == null;
+            if (atClose) calculation = Calculate(order, false);
+            var record = new ShadowObservationRecord
+            {
+                TimestampUtc = DateTime.UtcNow.ToString("o"),
+                Point = "order_closed",
+                OrderId = order.Id.ToString("D"),
+                OrderNumber = order.Number,
+                FiscalChequeNumbers = order.FiscalChequeNumbers?.ToArray(),
+                OrderFullSum = Money.ToKopecks(order.Items.Sum(x => x.Price * x.Amount + x.Modifiers.Sum(m => m.Price * m.Amount))),
+                OrderResultSum = Money.ToKopecks(order.ResultSum)
+            };
+            lock (state.Sync)
+            {
+                record.GuestFingerprint = FingerprintGuest(state.Guest);
+                record.GuestPresent = state.Guest != null && !state.Guest.IsAnonymous;
+                record.GuestSource = state.GuestSource;
+                record.GuestResolution = state.GuestResolution;
+                record.GuestCreated = state.GuestResolution == GuestResolutions.Created;
+                record.GuestHasWallet = state.GuestHasWallet;
+                record.IikoCustomerId = state.IikoCustomerId;
+                record.IikoCustomerPresent = state.IikoCustomerId.HasValue;
+                record.Qr = state.Qr?.ToLogInfo(order.CloseTime?.ToUniversalTime());
+                record.Our = new ShadowOurResult
+                {
+                    HadCalculation = calculation != null,
+                    CalculatedAtClose = atClose,
+                    DiscountSum = (calculation?.Discounts ?? new DiscountResult[0]).Where(x => x != null).Sum(x => x.Sum),
+                    BonusAvailableSum = SelectBonusPayment(calculation)?.MaxSum ?? 0,
+                    HasCouponCode = !string.IsNullOrEmpty(state.CouponCode),
+                    CouponSource = string.IsNullOrEmpty(state.CouponCode) ? null : "dialog",
+                    CouponFingerprint = string.IsNullOrEmpty(state.CouponCode) ? null : FingerprintGuest(new GuestIdentifier { Id = state.CouponCode }),
+                    ApplicableManualConditions = new string[0],
+                    Warnings = calculation?.Warnings,
+                    Degraded = calculation == null || calculation.Engine?.Degraded == true,
+                    RulesVersion = calculation?.Engine?.RulesVersion ?? 0
+                };
+            }
+            record.IikoCard = new ShadowIikoCardResult
+            {
+                AppliedDiscountsSum = order.Discounts.Sum(x => Money.ToKopecks(x.Sum)),
+                HasFixedDiscounts = order.Discounts.Any(x => !x.IsSelective),
+                DynamicDiscountsSum = order.Discounts.Where(x => x.IsSelective).Sum(x => Money.ToKopecks(x.Sum)),
+                PaymentDiscountsSum = order.Payments.Where(x => x.Type != null && !string.IsNullOrEmpty(x.Type.PaymentSystemKey)).Sum(x => Money.ToKopecks(x.Sum)),
+                ManualConditionIds = new string[0],
+                Discounts = order.Discounts.Select(x => new ShadowIikoDiscountLine { TypeName = x.DiscountType?.Name, Sum = Money.ToKopecks(x.Sum) }).ToArray(),
+                Payments = order.Payments.Select(x => new ShadowPaymentLine { TypeName = x.Type?.Name, Kind = x.Type?.Kind.ToString(), Sum = Money.ToKopecks(x.Sum) }).ToArray()
+            };
+            record.DiscountSumDiffKopecks = record.Our.DiscountSum - record.IikoCard.AppliedDiscountsSum;
+            record.DiscountSumMatch = record.DiscountSumDiffKopecks == 0;
+            record.MismatchDetail = record.DiscountSumMatch ? null
+                : "our=" + record.Our.DiscountSum + ";iiko=" + record.IikoCard.AppliedDiscountsSum;
+            _shadowLog.Write(record);
         }
 
         private void Apply(PendingTransaction entry)
@@ -203,6 +421,7 @@ namespace EldaNix
         public void Dispose()
         {
             _orderChanges.Dispose();
+            _couponButton.Dispose();
             _paymentSystem.Dispose();
             _processor.Dispose();
             Engine.Dispose();
