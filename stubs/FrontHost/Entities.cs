@@ -178,6 +178,8 @@ namespace FrontHost
         public IReadOnlyList<IOrderDiscountItem> Discounts { get { return DiscountList; } }
         public IReadOnlyList<IPaymentItem> Payments { get { return PaymentList; } }
         public IReadOnlyDictionary<string, string> PublicExternalData { get { return PublicData; } }
+        public List<IClient> CustomerList { get; } = new List<IClient>();
+        public IReadOnlyList<IClient> Customers { get { return CustomerList; } }
     }
 
     public sealed class DeliveryOrder : Order, IDeliveryOrder

@@ -32,8 +32,12 @@ namespace FrontHost
         public readonly List<IPaymentProcessor> Processors = new List<IPaymentProcessor>();
         public readonly Credentials Cashier = new Credentials();
         public IViewManager View = new ConsoleView();
-        private readonly OrderObservable orderChanged = new OrderObservable();
+        private readonly Observable<IOrder> orderChanged = new Observable<IOrder>();
         public IObservable<IOrder> OrderChanged { get { return orderChanged; } }
+        private readonly Observable<InputEventArgs> barcodeScanned = new Observable<InputEventArgs>();
+        private readonly Observable<InputEventArgs> cardSlid = new Observable<InputEventArgs>();
+        public IObservable<InputEventArgs> BarcodeScanned { get { return barcodeScanned; } }
+        public IObservable<InputEventArgs> CardSlid { get { return cardSlid; } }
         private int nextNumber = 1;
         private int nextCheque = 1;
         private int nextSession = 1;
@@ -221,6 +225,16 @@ namespace FrontHost
 
         public decimal GetHostTerminalCafeSessionCashSum(ICafeSession session) { lock (Sync) return ((CafeSession)session).CashSum; }
 
+        public void AddOrderExternalData(IOrder order, string key, string value, bool isPublic, ICredentials credentials)
+        {
+            lock (Sync)
+            {
+                var o = RequireOpen((Order)order);
+                o.ExternalData[key] = value;
+                if (isPublic) o.PublicData[key] = value;
+            }
+        }
+
         public void SetOrderDiscount(IOrder order, IDiscountType discountType, decimal sum, ICredentials credentials)
         {
             lock (Sync)
@@ -395,6 +409,24 @@ namespace FrontHost
             }
         }
 
+        /// <summary>A barcode scanned (kind "scan") or a card slid (kind "card") on the order's screen; true when a plug-in took it.</summary>
+        public bool Input(Order order, string kind, string data)
+        {
+            var e = new InputEventArgs { OrderId = order.Id, Data = data };
+            lock (Sync) (kind == "card" ? cardSlid : barcodeScanned).Publish(e);
+            return e.Handled;
+        }
+
+        public void SetCustomer(Order order, Client client)
+        {
+            lock (Sync)
+            {
+                RequireOpen(order).CustomerList.Clear();
+                order.CustomerList.Add(client);
+                orderChanged.Publish(order);
+            }
+        }
+
         public void SetDeliveryStatus(DeliveryOrder order, DeliveryStatus status)
         {
             lock (Sync) order.DeliveryStatus = status;
@@ -421,22 +453,22 @@ namespace FrontHost
         }
     }
 
-    /// <summary>Delivers each published order to every subscriber.</summary>
-    internal sealed class OrderObservable : IObservable<IOrder>
+    /// <summary>Delivers each published value to every subscriber.</summary>
+    internal sealed class Observable<T> : IObservable<T>
     {
-        private readonly List<IObserver<IOrder>> observers = new List<IObserver<IOrder>>();
+        private readonly List<IObserver<T>> observers = new List<IObserver<T>>();
 
-        public IDisposable Subscribe(IObserver<IOrder> observer)
+        public IDisposable Subscribe(IObserver<T> observer)
         {
             lock (observers) observers.Add(observer);
             return new Registration(() => { lock (observers) observers.Remove(observer); });
         }
 
-        public void Publish(IOrder order)
+        public void Publish(T value)
         {
-            IObserver<IOrder>[] current;
+            IObserver<T>[] current;
             lock (observers) current = observers.ToArray();
-            foreach (var observer in current) observer.OnNext(order);
+            foreach (var observer in current) observer.OnNext(value);
         }
 
         private sealed class Registration : IDisposable

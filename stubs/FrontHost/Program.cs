@@ -24,7 +24,7 @@ namespace FrontHost
     public static class Program
     {
         private const string Help = "commands: orders | show N | new [table] | add N product [amount] | pay N paymentType [sum] | delpay N index"
-            + " | close N | delete N | storno N | status N deliveryStatus | button N caption | session open|close | restart | quit";
+            + " | close N | delete N | storno N | status N deliveryStatus | button N caption | scan N barcode | card N track | customer N client | session open|close | restart | quit";
 
         public static int Main(string[] args)
         {
@@ -122,6 +122,14 @@ namespace FrontHost
                     Console.WriteLine("delivery #" + delivery.Number + " " + delivery.DeliveryStatus);
                     break;
                 case "button": host.PressButton(OrderOf(host, a, 1), string.Join(" ", a.Skip(2))); Show(host, OrderOf(host, a, 1)); break;
+                case "scan":
+                case "card":
+                    Console.WriteLine(a[0] + (host.Input(OrderOf(host, a, 1), a[0], string.Join(" ", a.Skip(2))) ? " taken by a plug-in" : " not handled"));
+                    break;
+                case "customer":
+                    host.SetCustomer(OrderOf(host, a, 1), host.Data.Clients.FirstOrDefault(c => c.Phone == a[2]) ?? Named(host.Data.Clients, a[2]));
+                    Console.WriteLine("customer set");
+                    break;
                 case "session":
                     if (a[1] == "open") host.OpenCafeSession(host.Cashier); else host.CloseCafeSession(host.Cashier);
                     Console.WriteLine("cafe sessions " + (host.IsAllCafeSessionsOpen() ? "open" : "closed"));

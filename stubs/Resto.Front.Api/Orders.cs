@@ -66,6 +66,7 @@ namespace Resto.Front.Api.Data.Orders
         IReadOnlyList<IOrderDiscountItem> Discounts { get; }
         IReadOnlyList<IPaymentItem> Payments { get; }
         IReadOnlyDictionary<string, string> PublicExternalData { get; }
+        IReadOnlyList<IClient> Customers { get; }
     }
 
     public sealed class DeliveryAddress

@@ -26,6 +26,19 @@ namespace Resto.Front.Api
     {
         /// <summary>An order after each change the host made to it (created, paid and closed, deleted, returned).</summary>
         IObservable<IOrder> OrderChanged { get; }
+
+        /// <summary>A barcode scanned on an order's screen; a plug-in that consumes it sets Handled.</summary>
+        IObservable<InputEventArgs> BarcodeScanned { get; }
+
+        /// <summary>A card slid through the reader on an order's screen; a plug-in that consumes it sets Handled.</summary>
+        IObservable<InputEventArgs> CardSlid { get; }
+    }
+
+    public sealed class InputEventArgs
+    {
+        public Guid OrderId { get; set; }
+        public string Data { get; set; }
+        public bool Handled { get; set; }
     }
 
     /// <summary>The host instantiates each public class implementing it and disposes it on shutdown.</summary>
@@ -87,6 +100,7 @@ namespace Resto.Front.Api
         void OpenCafeSession(ICredentials credentials);
         void CloseCafeSession(ICredentials credentials);
         IReadOnlyList<ICashRegisterInfo> GetCashRegisterInfos();
+        void AddOrderExternalData(IOrder order, string key, string value, bool isPublic, ICredentials credentials);
         /// <summary>Puts the discount type on the order with this sum, replacing its earlier sum; 0 removes it.</summary>
         void SetOrderDiscount(IOrder order, IDiscountType discountType, decimal sum, ICredentials credentials);
         /// <summary>Adds a button to the cashier's order screen; disposing the result removes it.</summary>

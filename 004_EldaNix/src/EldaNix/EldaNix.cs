@@ -3,8 +3,11 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using EldaNix.Models;
+using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 
@@ -19,6 +22,7 @@ namespace EldaNix
     {
         private const string Confirm = "confirm";
         private const string Cancel = "cancel";
+        private const string GuestDataKey = "telmedex.guest";
         private readonly ConcurrentDictionary<Guid, OrderLoyaltyState> _orders = new ConcurrentDictionary<Guid, OrderLoyaltyState>();
         private readonly PendingTransactionStore _pending;
         private readonly PendingCouponStore _coupons;
@@ -29,6 +33,8 @@ namespace EldaNix
         private readonly TelmedexPaymentProcessor _processor;
         private readonly IDisposable _paymentSystem;
         private readonly IDisposable _orderChanges;
+        private readonly IDisposable _barcodes;
+        private readonly IDisposable _cards;
 
         public EldaNix()
         {
@@ -41,7 +47,10 @@ namespace EldaNix
             _paymentSystem = PluginContext.Operations.RegisterPaymentSystem(_processor);
             _couponButton = PluginContext.Operations.AddOrderButton("Купон TelmedexCard", EnterCoupon);
             _orderChanges = PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged);
+            _barcodes = PluginContext.Notifications.BarcodeScanned.Subscribe(e => e.Handled |= TryBindQr(e.OrderId, e.Data, GuestQrEvents.Barcode) == true);
+            _cards = PluginContext.Notifications.CardSlid.Subscribe(OnCardSlid);
             _shadowLog.PruneOldFiles();
+            RestoreGuests();
             RetryPending();
             PluginContext.Log.Info("EldaNix: started, mode=" + (Config.IsShadowMode ? "shadow" : "live"));
         }
@@ -63,6 +72,7 @@ namespace EldaNix
         {
             var input = viewManager.ShowInputDialog("TelmedexCard: телефон или карта гостя")?.Trim();
             if (string.IsNullOrEmpty(input)) return null;
+            if (TryBindQr(orderId, input, GuestQrEvents.Dialog).HasValue) return GetGuest(orderId);
             GuestIdentifier guest;
             string source;
             string phone;
@@ -195,7 +205,8 @@ namespace EldaNix
         {
             try
             {
-                if (order.Status == OrderStatus.Closed)
+                if (order.Status == OrderStatus.New || order.Status == OrderStatus.Bill) SelectIikoCustomer(order);
+                else if (order.Status == OrderStatus.Closed)
                 {
                     Settle(order.Id, Confirm);
                     if (PluginContext.Operations.GetPastOrder(order.Id)?.Storned == true) ReverseCoupon(order.Id);
@@ -234,6 +245,7 @@ namespace EldaNix
         private void OnOrderClosed(IOrder order)
         {
             SettleCoupon(order.Id, Confirm);
+            SelectIikoCustomer(order);
             var guest = GetGuest(order.Id);
             if (guest != null && !guest.IsAnonymous && order.Items.Count > 0)
             {
@@ -242,6 +254,109 @@ namespace EldaNix
                 SendAccrual(accrual);
             }
             if (Config.IsShadowMode) Observe(order);
+        }
+
+        /// <summary>
+        /// A guest QR (prefix + phone) from a scanned barcode, a slid card or the dialog binds the guest and asks the
+        /// engine to resolve it. Null when the payload is no guest QR; else whether it is consumed.
+        /// </summary>
+        private bool? TryBindQr(Guid orderId, string payload, string transport)
+        {
+            var qr = Config.GuestQr;
+            if (!qr.IsEnabled || qr.Prefix.Length == 0 || payload == null || !payload.StartsWith(qr.Prefix, StringComparison.Ordinal)) return null;
+            string phone;
+            bool valid = ShadowAutoGuestSelector.TryNormalizeRussianMobile(payload.Substring(qr.Prefix.Length), out phone);
+            bool consumed = qr.ConsumeMode == GuestQrConsume.Always || (qr.ConsumeMode == GuestQrConsume.Auto && valid);
+            if (!valid)
+            {
+                PluginContext.Log.Warn("EldaNix: guest QR (" + transport + ") carries no mobile phone; ignored");
+                return consumed;
+            }
+            var state = State(orderId);
+            int scan;
+            lock (state.Sync) scan = state.BindScannedGuest(new GuestIdentifier { Phone = phone }, transport, "phone", payload.Length, consumed, DateTime.UtcNow);
+            PersistGuest(orderId, state);
+            PluginContext.Log.Info("EldaNix: guest QR scan " + scan + " (" + transport + ") bound to order " + orderId);
+            Task.Run(() => ResolveGuest(orderId, state, phone, scan));
+            return consumed;
+        }
+
+        private void ResolveGuest(Guid orderId, OrderLoyaltyState state, string phone, int scan)
+        {
+            var outcome = Engine.ResolveGuest(new GuestResolveRequest
+            {
+                OrganizationId = Config.OrganizationId, Phone = phone, CreateIfMissing = Config.GuestQr.CreateIfMissing,
+                Source = GuestSources.Qr, CorrelationId = orderId.ToString("D")
+            }).GetAwaiter().GetResult();
+            bool applied;
+            lock (state.Sync) applied = state.TrySetResolution(scan, outcome.Resolution, outcome.Response?.HasBonusWallet, outcome.Response?.GuestId);
+            if (applied) PersistGuest(orderId, state);
+            PluginContext.Log.Info("EldaNix: guest resolve for scan " + scan + " of order " + orderId + ": " + outcome.Resolution + (applied ? string.Empty : " (a newer scan replaced it; ignored)"));
+        }
+
+        /// <summary>persistInOrder: the QR guest goes into the order's external data, to be restored after a restart.</summary>
+        private void PersistGuest(Guid orderId, OrderLoyaltyState state)
+        {
+            if (!Config.GuestQr.PersistInOrder) return;
+            string value;
+            lock (state.Sync)
+            {
+                if (state.GuestSource != GuestSources.Qr || state.Guest == null) return;
+                value = new JObject { ["phone"] = state.Guest.Phone, ["resolvedGuestId"] = state.ResolvedGuestId }.ToString(Newtonsoft.Json.Formatting.None);
+            }
+            var order = PluginContext.Operations.TryGetOrderById(orderId);
+            if (order != null && (order.Status == OrderStatus.New || order.Status == OrderStatus.Bill))
+                PluginContext.Operations.AddOrderExternalData(order, GuestDataKey, value, false, PluginContext.Operations.GetDefaultCredentials());
+        }
+
+        private void RestoreGuests()
+        {
+            if (!Config.GuestQr.PersistInOrder) return;
+            foreach (var order in PluginContext.Operations.GetOrders(false, false))
+            {
+                var value = PluginContext.Operations.TryGetOrderExternalDataByKey(order, GuestDataKey);
+                if (string.IsNullOrEmpty(value)) continue;
+                var saved = JObject.Parse(value);
+                var state = State(order.Id);
+                lock (state.Sync) state.RestoreGuest(new GuestIdentifier { Phone = (string)saved["phone"] }, (string)saved["resolvedGuestId"]);
+                PluginContext.Log.Info("EldaNix: guest restored for order " + order.Id);
+            }
+        }
+
+        /// <summary>A slid card whose track is a mobile phone identifies the guest by that phone.</summary>
+        private void OnCardSlid(InputEventArgs e)
+        {
+            var qr = TryBindQr(e.OrderId, e.Data, GuestQrEvents.Card);
+            if (qr.HasValue)
+            {
+                e.Handled |= qr.Value;
+                return;
+            }
+            string phone;
+            if (!ShadowPhoneTrack.TryNormalize(e.Data, out phone)) return;
+            var state = State(e.OrderId);
+            lock (state.Sync) state.ReplaceGuest(new GuestIdentifier { Phone = phone }, state.IikoCustomerId, GuestSources.CardTrack);
+            e.Handled = true;
+            PluginContext.Log.Info("EldaNix: guest identified by card track for order " + e.OrderId);
+        }
+
+        /// <summary>Shadow mode: the order's single iiko customer gives the guest's phone when no guest is bound.</summary>
+        private void SelectIikoCustomer(IOrder order)
+        {
+            var state = State(order.Id);
+            lock (state.Sync)
+            {
+                Guid customerId;
+                string phone;
+                if (!ShadowAutoGuestSelector.TrySelectPhone(Config.IsShadowMode, Config.ShadowAutoGuestFromCustomerId,
+                        state.Guest != null && !state.Guest.IsAnonymous,
+                        () => (order.Customers ?? new IClient[0]).Where(c => c != null).Select(c => c.Id),
+                        id => order.Customers.Where(c => c != null && c.Id == id).Select(c => c.Phone),
+                        out customerId, out phone))
+                    return;
+                state.ReplaceGuest(new GuestIdentifier { Phone = phone }, customerId, GuestSources.IikoCustomer);
+            }
+            PluginContext.Log.Info("EldaNix: guest taken from the iiko customer of order " + order.Id);
         }
 
         /// <summary>The cashier enters a coupon for the order; live mode holds it at the engine.</summary>
@@ -377,6 +492,13 @@ namespace EldaNix
                 record.IikoCustomerId = state.IikoCustomerId;
                 record.IikoCustomerPresent = state.IikoCustomerId.HasValue;
                 record.Qr = state.Qr?.ToLogInfo(order.CloseTime?.ToUniversalTime());
+                if (state.Qr != null && state.IikoCustomerId.HasValue)
+                {
+                    string customerPhone;
+                    var customer = order.Customers?.FirstOrDefault(c => c != null && c.Id == state.IikoCustomerId.Value);
+                    record.IikoCustomerMatchesQr = customer != null && ShadowAutoGuestSelector.TryNormalizeRussianMobile(customer.Phone, out customerPhone)
+                        && string.Equals(customerPhone, state.Guest?.Phone, StringComparison.Ordinal);
+                }
                 record.Our = new ShadowOurResult
                 {
                     HadCalculation = calculation != null,
@@ -421,6 +543,8 @@ namespace EldaNix
         public void Dispose()
         {
             _orderChanges.Dispose();
+            _barcodes.Dispose();
+            _cards.Dispose();
             _couponButton.Dispose();
             _paymentSystem.Dispose();
             _processor.Dispose();
