@@ -24,7 +24,7 @@ namespace FrontHost
     public static class Program
     {
         private const string Help = "commands: orders | show N | new [table] | add N product [amount] | pay N paymentType [sum] | delpay N index"
-            + " | close N | delete N | storno N | status N deliveryStatus | button N caption | scan N barcode | card N track | customer N client | session open|close | restart | quit";
+            + " | close N | delete N | storno N | status N deliveryStatus | button N caption | scan N barcode | card N track | customer N client | data N key value | session open|close | restart | quit";
 
         public static int Main(string[] args)
         {
@@ -129,6 +129,10 @@ namespace FrontHost
                 case "customer":
                     host.SetCustomer(OrderOf(host, a, 1), host.Data.Clients.FirstOrDefault(c => c.Phone == a[2]) ?? Named(host.Data.Clients, a[2]));
                     Console.WriteLine("customer set");
+                    break;
+                case "data":
+                    host.AddOrderExternalData(OrderOf(host, a, 1), a[2], string.Join(" ", a.Skip(3)), true, host.Cashier);
+                    Show(host, OrderOf(host, a, 1));
                     break;
                 case "session":
                     if (a[1] == "open") host.OpenCafeSession(host.Cashier); else host.CloseCafeSession(host.Cashier);

@@ -53,6 +53,26 @@ namespace EldaNix
             RestoreGuests();
             RetryPending();
             PluginContext.Log.Info("EldaNix: started, mode=" + (Config.IsShadowMode ? "shadow" : "live"));
+            RunG8();
+        }
+
+        /// <summary>The approved G8 run: the cash-session coordinator when enabled, else the canary on auto-execute.</summary>
+        private void RunG8()
+        {
+            if (!Config.G8CoordinatorEnabled && !(Config.G8ExecutorEnabled && Config.G8AutoExecute)) return;
+            try
+            {
+                if (Config.G8CoordinatorEnabled)
+                {
+                    var result = new G8CashSessionCoordinator(Config, Engine).RunOnce();
+                    PluginContext.Log.Info("EldaNix: G8 coordinator " + result.State + " (" + result.Detail + ")");
+                }
+                else new G8Executor(Config, Engine).RunOnce();
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error("EldaNix: G8 run stopped: " + ex.Message);
+            }
         }
 
         internal PluginConfig Config { get; }
