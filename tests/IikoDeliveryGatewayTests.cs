@@ -29,17 +29,8 @@ namespace Backend.Tests
         // Host products: Пицца 500 x2 with Сыр 50 = 1050
         private static DeliveryClaimCommand Command(string street = "Ленина", Guid? streetId = null, DeliveryClient client = null, bool pay = false)
         {
-            var command = Commands.Create(street: street, streetId: streetId, client: client, price: 500m,
+            return Commands.Create(street: street, streetId: streetId, client: client, price: 500m, modifierPrice: 50m,
                 payment: pay ? new DeliveryPayment("online", "ONLINE", 105000, null, null) : null);
-            var product = command.Products[0];
-            return new DeliveryClaimCommand(command.CommandEventId, command.TenantId, command.OrganizationId, command.ExternalOrderId,
-                command.OrderId, command.DeliveryId, command.DeliveryNumber, command.CreationTime, command.ExpectedDeliveryTime, command.DurationMinutes,
-                command.Phone, command.Address, new Guid("30000000-0000-0000-0000-000000000001"), new Guid("20000000-0000-0000-0000-000000000001"),
-                command.Client, command.Guest,
-                new[] { new DeliveryProduct(product.ItemId, new Guid("50000000-0000-0000-0000-000000000001"), 2m, null, 0, 500m,
-                    new[] { new DeliveryModifier(Guid.NewGuid(), new Guid("50000000-0000-0000-0000-000000000003"), null, 1, null, 50m) }) },
-                command.ExternalNumber, command.OriginName, command.PublicExternalData, command.BackendOrderId, command.Source,
-                command.ClaimToken, command.LeaseUntilUtc, command.Payment);
         }
 
         [Fact]

@@ -431,13 +431,6 @@ namespace FrontHost
         {
             lock (Sync) order.DeliveryStatus = status;
         }
-
-        private sealed class Registration : IDisposable
-        {
-            private Action dispose;
-            public Registration(Action dispose) { this.dispose = dispose; }
-            public void Dispose() { var d = dispose; dispose = null; d?.Invoke(); }
-        }
     }
 
     public sealed class ConsoleView : IViewManager
@@ -451,6 +444,14 @@ namespace FrontHost
             var line = Console.ReadLine();
             return string.IsNullOrWhiteSpace(line) ? null : line.Trim();
         }
+    }
+
+    /// <summary>Undoes a registration once, when disposed.</summary>
+    internal sealed class Registration : IDisposable
+    {
+        private Action dispose;
+        public Registration(Action dispose) { this.dispose = dispose; }
+        public void Dispose() { var d = dispose; dispose = null; d?.Invoke(); }
     }
 
     /// <summary>Delivers each published value to every subscriber.</summary>
@@ -469,13 +470,6 @@ namespace FrontHost
             IObserver<T>[] current;
             lock (observers) current = observers.ToArray();
             foreach (var observer in current) observer.OnNext(value);
-        }
-
-        private sealed class Registration : IDisposable
-        {
-            private Action dispose;
-            public Registration(Action dispose) { this.dispose = dispose; }
-            public void Dispose() { var d = dispose; dispose = null; d?.Invoke(); }
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using EldaNix.Models;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
@@ -162,9 +161,7 @@ namespace EldaNix
 
         private static string PluginSha256()
         {
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(Assembly.GetExecutingAssembly().Location))
-                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant();
+            return G8CashSessionPlan.Sha256Hex(File.ReadAllBytes(Assembly.GetExecutingAssembly().Location));
         }
 
         private G8ExecutionRecord Save(string state, string detail, Guid orderId, bool payOrderInvoked)

@@ -137,13 +137,18 @@ namespace EldaNix
         {
             if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) throw new InvalidOperationException("G8 plan path must be absolute.");
             byte[] content = File.ReadAllBytes(path);
-            using (var sha = SHA256.Create())
-                sha256 = BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty).ToLowerInvariant();
+            sha256 = Sha256Hex(content);
             if (!FixedEquals(sha256, Normalize(approvedSha256)))
                 throw new InvalidOperationException("G8 plan SHA-256 does not match the approved hash.");
             var plan = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(content));
             if (plan == null) throw new InvalidOperationException("G8 plan is empty.");
             return plan;
+        }
+
+        internal static string Sha256Hex(byte[] content)
+        {
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty).ToLowerInvariant();
         }
 
         public static string Normalize(string sha256) => (sha256 ?? string.Empty).Trim().ToLowerInvariant();
