@@ -77,6 +77,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A_second_coupon_code_releases_the_first_hold_and_a_refused_one_keeps_the_held_coupon()
+        {
+            h.WriteConfig(Live);
+            using (new Plugin())
+            {
+                var order = h.Order("Пицца", "Пицца");
+                Coupon(order, "WELCOME");
+                Coupon(order, "SALE100");
+                Assert.Equal("released", h.Engine.Operations.Single(o => o.Code == "WELCOME").State);
+                Coupon(order, "NOSUCH");
+                h.View.Answers.Enqueue("+79001234567");
+                h.Host.AddPayment(order, h.PaymentType("TelmedexCard"), null);
+                Assert.Equal(130m, order.DiscountList.Single().Sum);
+                h.Host.AddPayment(order, h.PaymentType("Наличные"), null);
+                h.Host.CloseOrder(order);
+                Assert.Equal("redeemed", h.Engine.Operations.Single(o => o.Code == "SALE100").State);
+                Assert.Equal("free", h.Engine.Data.Coupons.Single(c => c.Code == "WELCOME").State);
+            }
+        }
+
+        [Fact]
         public void J11_closed_order_with_a_guest_is_accrued()
         {
             using (new Plugin()) ClosedWithGuest("Пицца", "Пицца");

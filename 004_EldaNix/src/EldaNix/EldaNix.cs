@@ -386,8 +386,10 @@ namespace EldaNix
             if (string.IsNullOrEmpty(code)) return;
             var state = State(orderId);
             GuestIdentifier guest;
+            string previous;
             lock (state.Sync)
             {
+                previous = state.CouponCode;
                 state.CouponCode = code;
                 guest = state.Guest;
             }
@@ -399,6 +401,9 @@ namespace EldaNix
                     .GetAwaiter().GetResult();
                 if (outcome.Status == CouponOpStatus.Success && outcome.Response != null)
                 {
+                    // One coupon per order: the earlier hold is released before the new one takes its place.
+                    if (_coupons.Snapshot().Any(x => x.OrderId == orderId && x.State == "held" && x.CouponHoldId != outcome.Response.CouponHoldId))
+                        SettleCoupon(orderId, Cancel);
                     DateTime expires;
                     _coupons.Put(new PendingCouponRedemption
                     {
@@ -409,7 +414,7 @@ namespace EldaNix
                 }
                 else
                 {
-                    lock (state.Sync) state.CouponCode = null;
+                    lock (state.Sync) state.CouponCode = previous;
                     PluginContext.Log.Warn("EldaNix: coupon not held for order " + orderId + " (" + outcome.Status + ")");
                     return;
                 }
