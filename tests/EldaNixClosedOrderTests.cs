@@ -65,6 +65,8 @@ namespace Backend.Tests
             h.WriteConfig(Live);
             using (new Plugin())
             {
+                Coupon(h.Order(), "WELCOME");
+                Assert.Empty(h.Engine.Operations);
                 var order = h.Order("Кола");
                 Coupon(order, "NOPE");
                 Assert.Empty(h.Engine.Operations);
@@ -167,7 +169,9 @@ namespace Backend.Tests
                 h.Host.AddPayment(withCoupon, h.PaymentType("Наличные"), null);
                 h.Host.CloseOrder(withCoupon);
             }
-            var lines = File.ReadAllLines(Directory.GetFiles(logDirectory).Single()).Select(JObject.Parse).ToArray();
+            var path = Directory.GetFiles(logDirectory).Single();
+            Assert.Equal((byte)'{', File.ReadAllBytes(path)[0]);
+            var lines = File.ReadAllLines(path).Select(JObject.Parse).ToArray();
             Assert.Equal(2, lines.Length);
             Assert.True((bool)lines[0]["our"]["calculatedAtClose"]);
             Assert.Equal(1000, (long)lines[0]["iikoCard"]["appliedDiscountsSum"]);

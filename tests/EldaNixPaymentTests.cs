@@ -72,6 +72,10 @@ namespace Backend.Tests
                 var order = h.Order("Пицца", "Пицца");
                 h.Host.AddPayment(order, h.PaymentType("Наличные"), 900m);
                 Assert.Equal(100m, PayWithBonus(order, "7788123456").Sum);
+
+                var split = h.Order("Пицца", "Пицца");
+                Assert.Equal(300m, PayWithBonus(split, "+79001234567").Sum);
+                Assert.Throws<PaymentActionFailedException>(() => PayWithBonus(split, "+79001234567"));
             }
         }
 
@@ -108,6 +112,22 @@ namespace Backend.Tests
             using (new Plugin())
                 Assert.Equal("cancelled", h.Engine.Operations.Single().State);
             Assert.Empty(new PendingTransactionStore().Snapshot());
+        }
+
+        [Fact]
+        public void A_hold_whose_cancel_failed_is_cancelled_not_confirmed_when_its_order_closes()
+        {
+            h.Engine.Operations.Add(new Operation { Id = "held-1", Kind = "hold", SourceRefId = "ref-1", State = "held", GuestId = "guest-1", Sum = 1000 });
+            using (var plugin = new Plugin())
+            {
+                var order = h.Order("Кола");
+                h.Engine.Dispose();
+                Assert.False(plugin.CancelHoldNow(new PaymentRollbackData { OrderId = order.Id, TransactionId = "held-1", SourceRefId = "ref-1", HeldSum = 1000 }));
+                h.StartEngine();
+                h.Host.AddPayment(order, h.PaymentType("Наличные"), null);
+                h.Host.CloseOrder(order);
+                Assert.Equal("cancelled", h.Engine.Operations.Single().State);
+            }
         }
     }
 }

@@ -397,8 +397,10 @@ namespace EldaNix
             if (!Config.IsShadowMode)
             {
                 long total = Money.ToKopecks(order.ResultSum);
-                var outcome = Engine.HoldCoupon(new CouponHoldRequest { OrganizationId = Config.OrganizationId, Guest = guest, Code = code, OrderTotal = total, SourceRefId = orderId.ToString("D") })
-                    .GetAwaiter().GetResult();
+                // An order without a total gets no hold: the coupon journal cannot keep one, so it would be left at the engine.
+                var outcome = total <= 0 ? new CouponOpOutcome<CouponHoldResponse> { Status = CouponOpStatus.DefinitivelyRejected }
+                    : Engine.HoldCoupon(new CouponHoldRequest { OrganizationId = Config.OrganizationId, Guest = guest, Code = code, OrderTotal = total, SourceRefId = orderId.ToString("D") })
+                        .GetAwaiter().GetResult();
                 if (outcome.Status == CouponOpStatus.Success && outcome.Response != null)
                 {
                     // One coupon per order: the earlier hold is released before the new one takes its place.

@@ -100,8 +100,7 @@ namespace EldaNix
                 bool changed = false;
                 foreach (PendingTransaction entry in _entries.Values)
                 {
-                    if (entry.OrderId != orderId ||
-                        string.Equals(entry.DesiredAction, desiredAction, StringComparison.Ordinal))
+                    if (entry.OrderId != orderId || entry.DesiredAction != null)
                     {
                         continue;
                     }

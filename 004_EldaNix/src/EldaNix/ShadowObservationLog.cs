@@ -22,7 +22,7 @@ namespace EldaNix
                 var line = Newtonsoft.Json.JsonConvert.SerializeObject(record, Newtonsoft.Json.Formatting.None);
                 lock (WriteLock)
                 {
-                    File.AppendAllText(path, line + Environment.NewLine, System.Text.Encoding.UTF8);
+                    File.AppendAllText(path, line + Environment.NewLine, new System.Text.UTF8Encoding(false));
                 }
             }
             catch (Exception ex)

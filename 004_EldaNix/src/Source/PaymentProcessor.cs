@@ -174,7 +174,8 @@ namespace EldaNix
             if (order == null || currentPayment == null || bonus == null || bonus.MaxSum <= 0) return 0;
             decimal others = order.Payments.OfType<IPaymentItem>().Where(payment => payment.Id != currentPayment.Id).Sum(payment => payment.Sum);
             long remainder = Money.ToKopecks(order.ResultSum - others);
-            long cap = Money.ToKopecks(order.ResultSum) * 30 / 100;
+            decimal otherBonus = order.Payments.OfType<IPaymentItem>().Where(payment => payment.Id != currentPayment.Id && payment.Type != null && payment.Type.PaymentSystemKey == SystemKey).Sum(payment => payment.Sum);
+            long cap = Money.ToKopecks(order.ResultSum) * 30 / 100 - Money.ToKopecks(otherBonus);
             return Math.Max(0, Math.Min(bonus.MaxSum, Math.Min(remainder, cap)));
         }
 
