@@ -172,9 +172,10 @@ namespace EldaNix
         private static long MaximumRedeemable(IOrder order, IPaymentItem currentPayment, AvailablePayment bonus)
         {
             if (order == null || currentPayment == null || bonus == null || bonus.MaxSum <= 0) return 0;
-            decimal others = order.Payments.OfType<IPaymentItem>().Where(payment => payment.Id != currentPayment.Id).Sum(payment => payment.Sum);
+            var otherPayments = order.Payments.OfType<IPaymentItem>().Where(payment => payment.Id != currentPayment.Id).ToList();
+            decimal others = otherPayments.Sum(payment => payment.Sum);
             long remainder = Money.ToKopecks(order.ResultSum - others);
-            decimal otherBonus = order.Payments.OfType<IPaymentItem>().Where(payment => payment.Id != currentPayment.Id && payment.Type != null && payment.Type.PaymentSystemKey == SystemKey).Sum(payment => payment.Sum);
+            decimal otherBonus = otherPayments.Where(payment => payment.Type?.PaymentSystemKey == SystemKey).Sum(payment => payment.Sum);
             long cap = Money.ToKopecks(order.ResultSum) * 30 / 100 - Money.ToKopecks(otherBonus);
             return Math.Max(0, Math.Min(bonus.MaxSum, Math.Min(remainder, cap)));
         }
