@@ -122,8 +122,8 @@ namespace EldaNix
                     throw new InvalidOperationException("cash session is not open");
                 }
 
-                decimal quantity = (decimal)plan.Product.Quantity;
-                decimal price = (decimal)plan.Product.UnitPriceKopecks / 100m;
+                decimal quantity = plan.Product.Quantity;
+                decimal price = plan.Product.UnitPriceKopecks / 100m;
                 decimal paymentSum = quantity * price;
                 Guid productItemId = DeriveEntityId(plan.RunId, "product-item");
                 Guid paymentItemId = DeriveEntityId(plan.RunId, "payment-item");

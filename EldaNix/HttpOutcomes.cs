@@ -18,11 +18,11 @@ namespace EldaNix
         public string Resolution {
             get {
                 switch (Status) {
-                    case GuestResolveStatus.Found: return "found";
-                    case GuestResolveStatus.Created: return "created";
-                    case GuestResolveStatus.NotFound: return "not_found";
-                    case GuestResolveStatus.Unsupported: return "unsupported";
-                    default: return "error";
+                    case GuestResolveStatus.Found: return GuestResolutions.Found;
+                    case GuestResolveStatus.Created: return GuestResolutions.Created;
+                    case GuestResolveStatus.NotFound: return GuestResolutions.NotFound;
+                    case GuestResolveStatus.Unsupported: return GuestResolutions.Unsupported;
+                    default: return GuestResolutions.Error;
                 }
             }
         }

@@ -166,7 +166,7 @@ namespace EldaNix
             next.LastReplaced = replaced;
             next.LastScanUtc = utcNow;
             next.Restored = false;
-            ReplaceGuest(guest, iikoCustomerId: IikoCustomerId, source: "qr");
+            ReplaceGuest(guest, iikoCustomerId: IikoCustomerId, source: GuestSources.Qr);
             Qr = next;
             return next.Scans;
         }
@@ -180,7 +180,7 @@ namespace EldaNix
         public bool TrySetResolution(
             int scanSeq, string resolution, bool? hasWallet, string resolvedGuestId)
         {
-            if (Qr == null || Qr.Scans != scanSeq || GuestSource != "qr") return false;
+            if (Qr == null || Qr.Scans != scanSeq || GuestSource != GuestSources.Qr) return false;
             GuestResolution = resolution;
             GuestHasWallet = hasWallet;
             ResolvedGuestId = resolvedGuestId;
@@ -191,7 +191,7 @@ namespace EldaNix
         /// Caller MUST hold <see cref="Sync"/>.</summary>
         public void RestoreGuest(GuestIdentifier guest, string resolvedGuestId)
         {
-            ReplaceGuest(guest, iikoCustomerId: IikoCustomerId, source: "qr");
+            ReplaceGuest(guest, iikoCustomerId: IikoCustomerId, source: GuestSources.Qr);
             ResolvedGuestId = resolvedGuestId;
             Qr = new QrScanState { Restored = true };
         }

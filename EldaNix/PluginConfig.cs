@@ -317,7 +317,7 @@ namespace EldaNix
         public bool IsEnabled { get; private set; }
 
         [JsonIgnore]
-        public string ConsumeMode { get; private set; } = "auto";
+        public string ConsumeMode { get; private set; } = GuestQrConsume.Auto;
 
         internal void Resolve(bool isShadowMode)
         {

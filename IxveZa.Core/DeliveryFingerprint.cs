@@ -34,7 +34,7 @@ namespace IxveZa.Core
                         modifier.ItemId,
                         modifier.ProductId,
                         modifier.ProductGroupId,
-                        (decimal)modifier.Amount);
+                        modifier.Amount);
                 }
             }
 

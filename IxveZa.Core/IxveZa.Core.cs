@@ -69,14 +69,7 @@ namespace IxveZa.Core
                     null,
                     clock.UtcNow,
                     false);
-            if (existing == null)
-            {
-                journal.Save(record);
-            }
-            else
-            {
-                journal.Save(record);
-            }
+            journal.Save(record);
             await ResumeAsync(record, cancellationToken).ConfigureAwait(false);
             return true;
         }
