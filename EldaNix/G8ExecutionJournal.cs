@@ -100,30 +100,30 @@ namespace EldaNix
                 return false;
             }
             if (current.PayOrderInvoked && !next.PayOrderInvoked) return false;
-            if (current.State == "unknown")
+            if (current.State == G8ExecutionStates.Unknown)
             {
                 return current.State == next.State
                     || (string.Equals(current.Detail, "accrual_outcome_unknown", StringComparison.Ordinal)
-                        && next.State == "verified"
+                        && next.State == G8ExecutionStates.Verified
                         && current.PayOrderInvoked
                         && next.PayOrderInvoked
                         && current.OrderId != Guid.Empty
                         && next.OrderId == current.OrderId)
                     || (current.PayOrderInvoked
                         && current.OrderId != Guid.Empty
-                        && next.State == "closed"
+                        && next.State == G8ExecutionStates.Closed
                         && next.PayOrderInvoked
                         && next.OrderId == current.OrderId);
             }
             if (G8ExecutionStates.IsTerminal(current.State)) return current.State == next.State;
             var allowed = new Dictionary<string, string[]>
             {
-                { "prepared", new[] { "create_sending", "failed_final" } },
-                { "create_sending", new[] { "created", "unknown", "failed_final" } },
-                { "created", new[] { "close_sending", "failed_final" } },
-                { "close_sending", new[] { "closed", "unknown", "failed_final" } },
-                { "closed", new[] { "accrue_sending", "unknown", "failed_final" } },
-                { "accrue_sending", new[] { "verified", "unknown", "failed_final" } }
+                { G8ExecutionStates.Prepared, new[] { G8ExecutionStates.CreateSending, G8ExecutionStates.FailedFinal } },
+                { G8ExecutionStates.CreateSending, new[] { G8ExecutionStates.Created, G8ExecutionStates.Unknown, G8ExecutionStates.FailedFinal } },
+                { G8ExecutionStates.Created, new[] { G8ExecutionStates.CloseSending, G8ExecutionStates.FailedFinal } },
+                { G8ExecutionStates.CloseSending, new[] { G8ExecutionStates.Closed, G8ExecutionStates.Unknown, G8ExecutionStates.FailedFinal } },
+                { G8ExecutionStates.Closed, new[] { G8ExecutionStates.AccrueSending, G8ExecutionStates.Unknown, G8ExecutionStates.FailedFinal } },
+                { G8ExecutionStates.AccrueSending, new[] { G8ExecutionStates.Verified, G8ExecutionStates.Unknown, G8ExecutionStates.FailedFinal } }
             };
             string[] nextStates;
             return current.State == next.State
