@@ -219,13 +219,16 @@ namespace IxveZa.Core
                         "Recovered after create_sending; create will not be retried.",
                         clock.UtcNow);
                     journal.Save(pending);
-                    await TryReportAsync(
+                    if (await TryReportAsync(
                             pending,
                             DeliveryJournalState.ReconciliationRequired,
                             "RESTART_AFTER_SEND",
                             false,
                             cancellationToken)
-                        .ConfigureAwait(false);
+                        .ConfigureAwait(false) == ReportOutcome.TerminalConflict)
+                    {
+                        return;
+                    }
                     await ReconcileAsync(pending, cancellationToken).ConfigureAwait(false);
                     return;
 

@@ -32,7 +32,7 @@ namespace IxveZa.Core
         public static string Compute(IEnumerable<StreetSnapshotItem> streets)
         {
             var builder = new StringBuilder();
-            foreach (var item in (streets ?? Enumerable.Empty<StreetSnapshotItem>()).OrderBy(x => x.Id))
+            foreach (var item in (streets ?? Enumerable.Empty<StreetSnapshotItem>()).OrderBy(x => x == null ? Guid.Empty : x.Id))
             {
                 if (item == null)
                 {

@@ -114,6 +114,13 @@ namespace Backend.Tests
             Assert.Equal(DeliveryJournalState.ManualReview, record.State);
             Assert.True(record.StateReported);
             Assert.StartsWith(DeliveryProcessor.BackendTerminalMarker, record.Detail);
+
+            // A restart after create_sending whose report is refused the same way is not reconciled over the closed record.
+            var sent = Commands.Create();
+            pos.Orders[sent.OrderId] = FakePos.Snapshot(sent, DeliveryFingerprint.FromCommand(sent));
+            await Processor().ResumeAsync(new DeliveryJournalRecord(sent, DeliveryJournalState.CreateSending,
+                DeliveryFingerprint.FromCommand(sent), null, null, clock.UtcNow), CancellationToken.None);
+            Assert.StartsWith(DeliveryProcessor.BackendTerminalMarker, journal.TryLoad(sent.OrderId).Detail);
         }
 
         [Fact]

@@ -198,6 +198,7 @@ namespace Backend.Tests
             var streets = (JArray)backend.StreetSnapshots.Single()["streets"];
             Assert.Equal(4, streets.Count);
             Assert.Contains(streets, s => (string)s["name"] == "Ленина" && (string)s["city"] == "Москва");
+            Assert.Throws<ArgumentException>(() => StreetSnapshotHash.Compute(new StreetSnapshotItem[] { null }));
         }
     }
 }
