@@ -199,7 +199,11 @@ namespace IxveZa.Infrastructure
             request.Content = new StringContent(body, Encoding.UTF8, JsonMediaType);
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
             var nonce = Guid.NewGuid().ToString("D");
-            var bodyHash = Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(body)));
+            string bodyHash;
+            using (var sha256 = SHA256.Create())
+            {
+                bodyHash = Hex(sha256.ComputeHash(Encoding.UTF8.GetBytes(body)));
+            }
             var pathAndQuery = new Uri(http.BaseAddress, path.TrimStart('/')).AbsolutePath;
             var canonical = timestamp + "\n" + nonce + "\n" + method.Method.ToUpperInvariant() + "\n" + pathAndQuery + "\n" + bodyHash;
             using (var hmac = new HMACSHA256(secret))
