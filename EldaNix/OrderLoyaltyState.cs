@@ -57,7 +57,7 @@ namespace EldaNix
             PayloadClass = PayloadClass,
             Length = Length,
             Scans = Scans,
-            Replaced = Replaced,
+            Replaced = LastReplaced,
             SecondsBeforeClose = closedAtUtc.HasValue && LastScanUtc.HasValue
                 ? (long?)Math.Max(0L, (long)(closedAtUtc.Value - LastScanUtc.Value).TotalSeconds)
                 : null,
@@ -160,8 +160,8 @@ namespace EldaNix
             next.Length = length;
             next.Consumed = consumed;
             next.Scans++;
-            // Sticky: a replacing scan followed by a non-replacing one still marks the bill
-            // as a switched guest.
+            // Sticky: a replacing scan followed by a non-replacing one still marks the order
+            // as having switched guests; the log line takes LastReplaced.
             next.Replaced |= replaced;
             next.LastReplaced = replaced;
             next.LastScanUtc = utcNow;

@@ -98,6 +98,7 @@ namespace Backend.Tests
             state.BindScannedGuest(new GuestIdentifier { Phone = "+79007654321" }, GuestQrEvents.Barcode, "phone", 16, true, DateTime.UtcNow);
             Assert.True(state.Qr.Replaced);
             Assert.False(state.Qr.LastReplaced);
+            Assert.False(state.Qr.ToLogInfo(null).Replaced);
             Assert.Null(state.GuestResolution);
             state.ReplaceGuest(new GuestIdentifier { Phone = "+79001234567" }, null, GuestSources.CardTrack);
             Assert.False(state.TrySetResolution(3, GuestResolutions.Found, true, "guest-1"));
