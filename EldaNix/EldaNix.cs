@@ -404,8 +404,18 @@ namespace EldaNix
                 if (outcome.Status == CouponOpStatus.Success && outcome.Response != null)
                 {
                     // One coupon per order: the earlier hold is released before the new one takes its place.
-                    if (_coupons.Snapshot().Any(x => x.OrderId == orderId && x.State == "held" && x.CouponHoldId != outcome.Response.CouponHoldId))
+                    var earlier = _coupons.Snapshot().FirstOrDefault(x => x.OrderId == orderId && x.State == "held" && x.CouponHoldId != outcome.Response.CouponHoldId);
+                    if (earlier != null)
                         SettleCoupon(orderId, Cancel);
+                    // An earlier hold the engine did not release stays the order's coupon; the new hold is given back.
+                    if (earlier != null && _coupons.Snapshot().Any(x => x.OrderId == orderId && x.State == "held"))
+                    {
+                        _coupons.Put(earlier);
+                        Engine.CancelCouponHold(new CouponCancelHoldRequest { CouponHoldId = outcome.Response.CouponHoldId, SourceRefId = orderId.ToString("D") }).GetAwaiter().GetResult();
+                        lock (state.Sync) state.CouponCode = previous;
+                        PluginContext.Log.Warn("EldaNix: coupon not held for order " + orderId + " (earlier coupon hold not released)");
+                        return;
+                    }
                     DateTime expires;
                     _coupons.Put(new PendingCouponRedemption
                     {

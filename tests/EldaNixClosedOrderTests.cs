@@ -100,6 +100,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A_first_coupon_hold_the_engine_does_not_release_stays_and_the_second_hold_is_given_back()
+        {
+            h.WriteConfig(Live);
+            using (new Plugin())
+            {
+                var order = h.Order("Пицца", "Пицца");
+                Coupon(order, "WELCOME");
+                // The engine now fails (HTTP 500) on any move of the WELCOME hold.
+                h.Engine.Data.Coupons.RemoveAll(c => c.Code == "WELCOME");
+                Coupon(order, "SALE100");
+                Assert.Equal("released", h.Engine.Operations.Single(o => o.Code == "SALE100").State);
+                var entry = new PendingCouponStore().Snapshot().Single();
+                Assert.Equal("WELCOME", entry.Code);
+                Assert.Null(entry.DesiredAction);
+            }
+        }
+
+        [Fact]
         public void J11_closed_order_with_a_guest_is_accrued()
         {
             using (new Plugin()) ClosedWithGuest("Пицца", "Пицца");
